@@ -1,7 +1,9 @@
 using GardaTro.Models;
+using Google.Api.Gax;
 using Google.Cloud.Storage.V1;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Web;
 using System.Web.Mvc;
 using System.Net;
@@ -35,7 +37,7 @@ namespace GardaTro.Controllers
             return View();
         }
 
-        public static string Baseurl = "ftp://files.example/doc";
+        public static string Baseurl = ConfigurationManager.AppSettings["Baseurl"];
         public static string downloadDirectory = @"C:\targetFTPs\directoryMVC";
 
 
@@ -178,7 +180,7 @@ namespace GardaTro.Controllers
             DeleteLocalDavVideos(LocalVideosStorage);
 
             DataAccess objDataAccess = new DataAccess();
-            objDataAccess.UpdateUserVideoHasBeenDownloaded(UserId, filePaths.Length);
+            objDataAccess.UpdateUserVideoHasBeenConverted(UserId, filePaths.Length);
 
             MergeVideos(LocalvideosConversionPath, UserId, LocalBigVideoPath, CloudPath, filePaths.Length);
         }
@@ -214,7 +216,7 @@ namespace GardaTro.Controllers
             {
                 Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", @"C:\Users\devuser\source\repos\Camz\Camz\service-account-key.json");
 
-                var storage = StorageClient.Create();
+                var storage = new StorageClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
 
                 string bucketname = "video-bucket";
                 var imageArray = System.IO.File.ReadAllBytes(LocalfileNamePath);
@@ -247,9 +249,9 @@ namespace GardaTro.Controllers
 
         public void DownloadFtpDirectory(string url, NetworkCredential credentials, string localPath)
         {
-            if (!Directory.Exists(downloadDirectory))
+            if (!Directory.Exists(localPath))
             {
-                Directory.CreateDirectory(downloadDirectory);
+                Directory.CreateDirectory(localPath);
             }
 
             FtpWebRequest listRequest = (FtpWebRequest)WebRequest.Create(url);
@@ -275,7 +277,7 @@ namespace GardaTro.Controllers
                 string name = tokens[3];
                 string permissions = tokens[2];
 
-                string localFilePath = downloadDirectory + "\\" + name;
+                string localFilePath = localPath + "\\" + name;
                 string fileUrl = url + "/" + name;
 
                 if (permissions.ToLower() == "<dir>")

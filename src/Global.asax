@@ -1,0 +1,1 @@
+<%@ Application Inherits="GardaTro.MvcApplication" Language="C#" %>
