@@ -121,8 +121,8 @@ namespace GardaTro.Controllers
             string password = "";
             string LocalPath_Dir = "";
             string FTPPath = "";
-            string LoacalConversionPath = "";
-            string LoacalBigVideoPath = "";
+            string LocalConversionPath = "";
+            string LocalBigVideoPath = "";
             string CloudPath = "";
 
             try
@@ -132,8 +132,8 @@ namespace GardaTro.Controllers
                 password = dt.Rows[0]["FTP_Password"].ToString();
                 LocalPath_Dir = dt.Rows[0]["Local_Dir"].ToString();
                 FTPPath = dt.Rows[0]["FTP_Path"].ToString();
-                LoacalConversionPath = dt.Rows[0]["Conversion_Path"].ToString();
-                LoacalBigVideoPath = dt.Rows[0]["Big_Merged_Path"].ToString();
+                LocalConversionPath = dt.Rows[0]["Conversion_Path"].ToString();
+                LocalBigVideoPath = dt.Rows[0]["Big_Merged_Path"].ToString();
                 CloudPath = dt.Rows[0]["Cloud_Storage_Path"].ToString();
 
 
@@ -150,7 +150,7 @@ namespace GardaTro.Controllers
             objDataAccess.UpdateUserVideoHasBeenDownloaded(UserID, 0);
 
 
-            ConvertVideos(UserID, LocalPath_Dir, LoacalConversionPath, LoacalBigVideoPath, CloudPath);
+            ConvertVideos(UserID, LocalPath_Dir, LocalConversionPath, LocalBigVideoPath, CloudPath);
 
         }
 
@@ -158,7 +158,6 @@ namespace GardaTro.Controllers
         {
 
             string[] filePaths = Directory.GetFiles(Localfilepath);
-            string LocalVideosStorage = Localfilepath;
 
             int i = 1;
             foreach (string filePath in filePaths)
@@ -177,7 +176,7 @@ namespace GardaTro.Controllers
                 i++;
             }
 
-            DeleteLocalDavVideos(LocalVideosStorage);
+            DeleteLocalDavVideos(Localfilepath);
 
             DataAccess objDataAccess = new DataAccess();
             objDataAccess.UpdateUserVideoHasBeenConverted(UserId, filePaths.Length);
@@ -191,10 +190,10 @@ namespace GardaTro.Controllers
 
             try
             {
-                var ffMpeg2 = new FFMpegConverter();
+                var ffMpeg = new FFMpegConverter();
                 var settings = new ConcatSettings();
                 settings.ConcatAudioStream = false;
-                ffMpeg2.ConcatMedia(filePaths, LocalBigVideoPath + "big.mp4", "mp4", settings);
+                ffMpeg.ConcatMedia(filePaths, LocalBigVideoPath + "big.mp4", "mp4", settings);
             }
             catch (Exception)
             {
@@ -219,19 +218,19 @@ namespace GardaTro.Controllers
                 var storage = new StorageClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
 
                 string bucketname = "video-bucket";
-                var imageArray = System.IO.File.ReadAllBytes(LocalfileNamePath);
+                var videoBytes = System.IO.File.ReadAllBytes(LocalfileNamePath);
                 string guid = System.Guid.NewGuid().ToString();
 
                 objectName = "POC/" + guid + "_Video.mp4";
 
-                storage.UploadObject(bucketname, objectName, "video/mp4", new MemoryStream(imageArray));
+                storage.UploadObject(bucketname, objectName, "video/mp4", new MemoryStream(videoBytes));
 
                 DeleteLocalBigMPVideos(LocalfileNamePath);
 
-                string ps = "https://storage.googleapis.com/video-bucket/" + objectName;
+                string videoLink = "https://storage.googleapis.com/video-bucket/" + objectName;
 
                 DataAccess objDataAccess = new DataAccess();
-                objDataAccess.UpdateUserFinalVideoLinkd(UserID, ps, NumberOfVideos);
+                objDataAccess.UpdateUserFinalVideoLinkd(UserID, videoLink, NumberOfVideos);
             }
             catch (Exception)
             {
@@ -336,10 +335,10 @@ namespace GardaTro.Controllers
                 }
                 else
                 {
-                    FtpWebRequest downloadRequest = (FtpWebRequest)WebRequest.Create(fileUrl);
-                    downloadRequest.Method = WebRequestMethods.Ftp.DeleteFile;
-                    downloadRequest.Credentials = credentials;
-                    downloadRequest.GetResponse();
+                    FtpWebRequest deleteRequest = (FtpWebRequest)WebRequest.Create(fileUrl);
+                    deleteRequest.Method = WebRequestMethods.Ftp.DeleteFile;
+                    deleteRequest.Credentials = credentials;
+                    deleteRequest.GetResponse();
                 }
             }
 
