@@ -230,7 +230,7 @@ namespace GardaTro.Controllers
                 string videoLink = "https://storage.googleapis.com/video-bucket/" + objectName;
 
                 DataAccess objDataAccess = new DataAccess();
-                objDataAccess.UpdateUserFinalVideoLinkd(UserID, videoLink, NumberOfVideos);
+                objDataAccess.UpdateUserFinalVideoLink(UserID, videoLink, NumberOfVideos);
             }
             catch (Exception)
             {

@@ -156,7 +156,7 @@ namespace GardaTro.Models
 
         }
 
-        public void UpdateUserFinalVideoLinkd(string UserId, string VideoLink, int NumberOfVideos)
+        public void UpdateUserFinalVideoLink(string UserId, string VideoLink, int NumberOfVideos)
         {
 
             try
