@@ -99,7 +99,7 @@ static async Task Rpc(BinaryReader r, BinaryWriter w, string mariaDb)
     var command = new MySqlCommand(procedure, connection) { CommandType = CommandType.StoredProcedure };
     while (r.BaseStream.Position < r.BaseStream.Length)
     {
-        string name = new string(r.ReadChars(r.ReadByte())).Trim().TrimStart('@');
+        string name = new string(r.ReadChars(r.ReadByte())).TrimStart('@');
         bool useDefault = (r.ReadByte() & 2) != 0;
         object value = ReadValue(r);
         command.Parameters.AddWithValue(name, useDefault ? DBNull.Value : value);
