@@ -125,6 +125,36 @@ public class SiteTests
         Assert.Empty(Directory.GetFiles(user.Folder, "*", SearchOption.AllDirectories));
     }
 
+    [Theory]
+    [InlineData("320x240", "conversion")] // the clips' sizes differ, so they cannot be joined
+    [InlineData(null, "local")] // clip2.avi holds no video, so it cannot be converted
+    public async Task DownloadVideosThatFailsSaysSoAndKeepsTheVideos(string? size, string kept)
+    {
+        var user = await Register();
+        string ftp = Path.Combine(Data, "ftp", user.Name);
+        Run("ffmpeg", $"-nostdin -loglevel error -y -f lavfi -i testsrc=duration=1:size=160x120:rate=10 {ftp}/clip1.avi");
+        if (size == null)
+            File.WriteAllText(ftp + "/clip2.avi", "no video");
+        else
+            Run("ffmpeg", $"-nostdin -loglevel error -y -f lavfi -i testsrc=duration=1:size={size}:rate=10 {ftp}/clip2.avi");
+
+        Assert.Equal(500, (int)(await Site.GetAsync("Home/DownloadVideos?UserID=" + user.Id)).StatusCode);
+        Assert.Equal("[]", await Site.GetStringAsync("Users/GetVideos/" + user.Id));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(user.Folder, kept)).Length);
+    }
+
+    [Theory]
+    [InlineData("DeleteLocalBigMPVideos", "big.mp4")]
+    [InlineData("DeleteLocalMPVideos", "")]
+    public async Task DownloadVideosHelpersAreNoActions(string action, string file)
+    {
+        string folder = Path.Combine(Data, "users", action);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "big.mp4"), "x");
+        Assert.Equal(404, (int)(await Site.GetAsync($"Home/{action}?LocalStorage={Path.Combine(folder, file)}")).StatusCode);
+        Assert.True(File.Exists(Path.Combine(folder, "big.mp4")));
+    }
+
     [Fact]
     public async Task DownloadVideosUploadsNothingForAnEmptyFolder()
     {

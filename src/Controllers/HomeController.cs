@@ -154,6 +154,7 @@ namespace GardaTro.Controllers
 
         }
 
+        [NonAction]
         public void ConvertVideos(string UserId, string Localfilepath, string LocalvideosConversionPath, string LocalBigVideoPath, string CloudPath)
         {
 
@@ -171,6 +172,7 @@ namespace GardaTro.Controllers
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 i++;
@@ -184,6 +186,7 @@ namespace GardaTro.Controllers
             MergeVideos(LocalvideosConversionPath, UserId, LocalBigVideoPath, CloudPath, filePaths.Length);
         }
 
+        [NonAction]
         public void MergeVideos(string LocalConvertedVideos, string UserID, string LocalBigVideoPath, string CloudPath, int NumberOfVideos)
         {
             string[] filePaths = Directory.GetFiles(LocalConvertedVideos);
@@ -197,6 +200,7 @@ namespace GardaTro.Controllers
             }
             catch (Exception)
             {
+                if (NumberOfVideos > 0) throw;
             }
 
             DeleteLocalMPVideos(LocalConvertedVideos);
@@ -206,6 +210,7 @@ namespace GardaTro.Controllers
 
         }
 
+        [NonAction]
         public void uploadTotheCloud(string UserID, string CloudPath, string LocalfileNamePath, int NumberOfVideos)
         {
             string objectName = "";
@@ -235,6 +240,7 @@ namespace GardaTro.Controllers
             catch (Exception)
             {
 
+                if (NumberOfVideos > 0) throw;
             }
         }
 
@@ -246,6 +252,7 @@ namespace GardaTro.Controllers
         }
 
 
+        [NonAction]
         public void DownloadFtpDirectory(string url, NetworkCredential credentials, string localPath)
         {
             if (!Directory.Exists(localPath))
@@ -272,7 +279,7 @@ namespace GardaTro.Controllers
 
             foreach (string line in lines)
             {
-                string[] tokens = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
                 string name = tokens[3];
                 string permissions = tokens[2];
 
@@ -323,7 +330,7 @@ namespace GardaTro.Controllers
 
             foreach (string line in lines)
             {
-                string[] tokens = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
                 string name = tokens[3];
                 string permissions = tokens[2];
 
@@ -338,7 +345,7 @@ namespace GardaTro.Controllers
                     FtpWebRequest deleteRequest = (FtpWebRequest)WebRequest.Create(fileUrl);
                     deleteRequest.Method = WebRequestMethods.Ftp.DeleteFile;
                     deleteRequest.Credentials = credentials;
-                    deleteRequest.GetResponse();
+                    deleteRequest.GetResponse().Close();
                 }
             }
 
@@ -347,23 +354,25 @@ namespace GardaTro.Controllers
                 FtpWebRequest removeDir = (FtpWebRequest)WebRequest.Create(url);
                 removeDir.Method = WebRequestMethods.Ftp.RemoveDirectory;
                 removeDir.Credentials = credentials;
-                removeDir.GetResponse();
+                removeDir.GetResponse().Close();
             }
 
         }
 
-        public string username = "ftpuser"; // <-- Username for FTP
-        public string password = "<FTP_PASSWORD>"; // <-- Password for FTP
+        public string username = ConfigurationManager.AppSettings["FtpUsername"]; // <-- Username for FTP
+        public string password = ConfigurationManager.AppSettings["FtpPassword"]; // <-- Password for FTP
 
         private string localdav = @"C:\targetFTPs\tobeconverted\";
         private string newbigMPF = @"C:\targetFTPs\bigmp\";
 
 
+        [NonAction]
         public void DeleteLocalBigMPVideos(string LocalStorage)
         {
             System.IO.File.Delete(LocalStorage);
         }
 
+        [NonAction]
         public void DeleteLocalMPVideos(string LocalStorage)
         {
             string[] filePaths = Directory.GetFiles(LocalStorage);
@@ -374,6 +383,7 @@ namespace GardaTro.Controllers
             }
         }
 
+        [NonAction]
         public void DeleteLocalDavVideos(string LocalStorage)
         {
             string[] filePaths = Directory.GetFiles(LocalStorage);

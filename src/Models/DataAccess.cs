@@ -127,6 +127,7 @@ namespace GardaTro.Models
             catch (Exception ex)
             {
 
+                throw;
             }
            
         }
@@ -152,6 +153,7 @@ namespace GardaTro.Models
             catch (Exception ex)
             {
 
+                throw;
             }
 
         }
@@ -178,6 +180,7 @@ namespace GardaTro.Models
             catch (Exception ex)
             {
 
+                throw;
             }
 
         }
